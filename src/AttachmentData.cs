@@ -203,20 +203,22 @@ namespace REDDecoderDLL
 			{
 				string strLine = rd.ReadLine();
 				int wAt = -1;
+				int wLen = 0;
 				// find the first delimiter (i.e. before this one)
 				foreach (string stri in delimiters)
 				{
 					int at = strLine.IndexOf(stri);
 					if ( (at > 0) && (( wAt < 0) || ( at < wAt )) )
+					{
 						wAt = at;
+						wLen = stri.Length;
+					}
 				}
 				if (wAt > -1)
 				{
 					XmlNode tn = TextNode.FirstChild.Clone();
 					tn.Attributes["desc"].Value = strLine.Substring(0, wAt).Trim();
-					// Skips only one character after the delimiter, so delimiters longer than one
-					// character leave their tail in the value.
-					tn.InnerText = strLine.Substring(wAt+1).Trim();
+					tn.InnerText = strLine.Substring(wAt+wLen).Trim();
 					tn.Attributes["bytes"].Value = tn.InnerText.Length.ToString();
 					TextNode.AppendChild(tn);
 				}
@@ -461,9 +463,7 @@ namespace REDDecoderDLL
 									child.InnerText="";
 								break;
 							case "hex":
-                                // Leading zero nibbles are lost, so a value under 0x10 gives one
-                                // digit and is blanked by the length check below.
-                                child.InnerText = Convert.ToString((int)ReadUInt(RicFile, BytesToRead), 16).ToUpper();
+                                child.InnerText = Convert.ToString((int)ReadUInt(RicFile, BytesToRead), 16).PadLeft(2*BytesToRead, '0').ToUpper();
                                 string strFF = "";
                                 int iCnn = 0;
                                 while (iCnn < BytesToRead)
@@ -480,14 +480,14 @@ namespace REDDecoderDLL
                                     // and concatenate with the trailing char from the hex value
                                     string first = child.InnerText.Substring(0, 1);
                                     // Only the first two hex digits are used; a first digit
-                                    // outside 0-9 or A makes IndexOf return -1, and Substring then
-                                    // throws.
+                                    // outside 0-9 or A keeps its hex text.
                                     string last = child.InnerText.Substring(1, 1);
                                     string st_0 = "0123456789A";
                                     string st_A = "ABCDEFHJLPU";
                                     int pos = st_0.IndexOf(first);
 
-                                    child.InnerText = st_A.Substring(pos, 1) + last;
+                                    if (pos >= 0)
+                                        child.InnerText = st_A.Substring(pos, 1) + last;
                                 }
 
 								break;
@@ -502,8 +502,8 @@ namespace REDDecoderDLL
                                 break;
 							case "datetime":
 								DateTime tDateTime = ReadDateTime(RicFile);
-                                // Year 2155 is treated as the empty-date marker and shown blank.
-                                if (tDateTime.Year == 2155)
+                                // A year byte 0xFF gives 2065, the empty-date marker, shown blank.
+                                if (tDateTime.Year == 2065)
                                     child.InnerText = "";
                                 else
 								    child.InnerText = tDateTime.ToString();
@@ -561,7 +561,7 @@ namespace REDDecoderDLL
 				switch (i)
 				{
 					case 0:	// Year
-						// 0xFF decodes to 165 and becomes year 2065, not 2155.
+						// 0xFF decodes to 165 and becomes year 2065, the empty-date marker.
 						if(bytebuffer[i] < 61)
 							bytebuffer[i] = bytebuffer[i] +2000;
 						else
@@ -600,8 +600,7 @@ namespace REDDecoderDLL
         }
 
         /// <summary>
-        /// The layout depends on the byte count. For 4 bytes the last byte is passed as seconds,
-        /// not milliseconds. A zero-length request throws at buffer[0].
+        /// The layout depends on the byte count. A zero-length request throws at buffer[0].
         /// </summary>
         private TimeSpan ReadTimeSpan(FileStream InputFile, int BytesToRead)
         {
@@ -621,7 +620,7 @@ namespace REDDecoderDLL
                     convertedTime = new TimeSpan(Convert.ToInt32(buffer[1]), Convert.ToInt32(buffer[2]), Convert.ToInt32(buffer[3]), Convert.ToInt32(buffer[4]));
                     break;
                 case 4: // Hours, Minutes, Seconds, Milliseconds
-                    convertedTime = new TimeSpan(Convert.ToInt32(buffer[0]), Convert.ToInt32(buffer[1]), Convert.ToInt32(buffer[2]), Convert.ToInt32(buffer[3]));
+                    convertedTime = new TimeSpan(0, Convert.ToInt32(buffer[0]), Convert.ToInt32(buffer[1]), Convert.ToInt32(buffer[2]), Convert.ToInt32(buffer[3]));
                     break;
                 case 3: // Hours, Minutes, Seconds
                     convertedTime = new TimeSpan(Convert.ToInt32(buffer[0]), Convert.ToInt32(buffer[1]), Convert.ToInt32(buffer[2]));
@@ -647,7 +646,7 @@ namespace REDDecoderDLL
 	
         private sbyte ReadSByte(FileStream InputFile)
         {
-            return Convert.ToSByte(InputFile.ReadByte());
+            return unchecked((sbyte)ReadUByte(InputFile));
         }
 
         private ushort ReadUInt(FileStream InputFile, int BytesToRead)
