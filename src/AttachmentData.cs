@@ -97,19 +97,22 @@ namespace REDDecoderDLL
 			if (RedAttachNode == null)
 			{
 				Success = false;
+				inputFile.Close();
 				return false;
 			}
  
 			if (FileName.LastIndexOf('.') < 0)
 			{
 				Success = false;
+				inputFile.Close();
                	return false;
 			}
 
 			bool Found = false;
 
 			// Matching is by extension, case-insensitive, against the names of the root's child
-			// elements. Only the first match is decoded.
+			// elements. The first match stays unfilled; each file is decoded into a copy of it,
+			// placed after the section's earlier copies.
 			fileExt = (FileName.Substring(FileName.LastIndexOf('.') + 1)).ToLower();
 
 			foreach(XmlNode child in RedAttachNode.ChildNodes)
@@ -117,7 +120,8 @@ namespace REDDecoderDLL
 				if (child.Name.ToLower()==fileExt)
 				{
 					Found = true;
-					ReadChildNodes(child, inputFile);
+					XmlNodeList Sections = RedAttachNode.SelectNodes(child.Name);
+					ReadChildNodes(RedAttachNode.InsertAfter(child.CloneNode(true), Sections[Sections.Count - 1]), inputFile);
 					break;
 				}
 			}
@@ -411,8 +415,10 @@ namespace REDDecoderDLL
                                         child.InnerText = " ";
                                         vars.Set(child.Name, child.InnerText);
                                         // A MagicCode filled with 0xFF marks the whole section as
-                                        // invalid, and this return skips the rest of its fields
-                                        // and the end-of-block seek.
+                                        // invalid, and this return skips the rest of its fields.
+                                        // A sized block still ends at its declared end.
+                                        if (CurrPos != EndPosition)
+                                            RicFile.Seek(EndPosition, SeekOrigin.Begin);
                                         return;
                                     }
 								    child.InnerText="";
@@ -541,15 +547,15 @@ namespace REDDecoderDLL
 
 		/// <summary>
 		/// Reads six packed-BCD bytes (year, month, day, hour, minute, second), e.g. 0x59 becomes
-		/// 59. Years below 61 map to 20xx and the rest to 19xx; other fields are clamped. A short
-		/// read leaves zeros, which become month or day values that DateTime rejects.
+		/// 59. Years below 61 map to 20xx and the rest to 19xx; other fields are clamped. Bytes
+		/// past the end of the file read as 0xFF, so a date that is missing shows blank.
 		/// </summary>
 		private DateTime ReadDateTime(FileStream InputFile)
 		{
-			byte[] buffer = new byte[6];
+			byte[] buffer = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
 			int numBytes = InputFile.Read(buffer, 0, 6);
 			int[] bytebuffer = new int[6];
-			for(int i=0;i<numBytes;i++)
+			for(int i=0;i<6;i++)
 			{
 				bytebuffer[i]=Convert.ToInt32(buffer[i]);
 				int factor = bytebuffer[i]; 
@@ -641,7 +647,8 @@ namespace REDDecoderDLL
 	
 		private byte ReadUByte(FileStream InputFile)
 		{
-			return Convert.ToByte(InputFile.ReadByte());
+			// At the end of the file ReadByte gives -1, which becomes 0xFF, the no-data value.
+			return unchecked((byte)InputFile.ReadByte());
 		}
 	
         private sbyte ReadSByte(FileStream InputFile)

@@ -82,6 +82,14 @@ public class AttachmentDataTests
 
 		Ric = Decode(Write("record.ric", Join(Head(0x80), new byte[] { 0 }))).Data["ric"];
 		Assert.Equal("-128", Ric["Offset"].InnerText);
+
+		// Fields past the end of the file read as no data: the ubyte Count, and a whole datetime.
+		Ric = Decode(Write("record.ric", Head(0))).Data["ric"];
+		Assert.Equal("7", Ric["Level"].InnerText);
+		Assert.Null(Ric["Count"]);
+		Ric = Decode(Write("record.ric", Head(0).Take(12).ToArray())).Data["ric"];
+		Assert.Equal("SN1234", Ric["Serial"].InnerText);
+		Assert.Null(Ric["Created"]);
 	}
 
 	[Fact]
@@ -99,6 +107,23 @@ public class AttachmentDataTests
 		// A count of 200 with 6 bytes left gives 6 entries.
 		Entries = Decode(Write("entries.ric", Join(Head(0), new byte[] { 200, 0x0C, 0, 5, 0xD4, 1, 0 }))).Data.SelectSingleNode("ric/Entries");
 		Assert.Equal(6, Entries.ChildNodes.Count);
+
+		// A block whose MagicCode reads all 0xFF still ends at its iterationSize, so the next one starts right.
+		string Template = Path.Combine(Application.StartupPath, "AttachmentConfig.xml");
+		File.Move(Template, Template + ".away");
+		try
+		{
+			File.WriteAllText(Template, "<REDAttachments><ric><Records iterations=\"2\" iterationSize=\"4\"><Record desc=\"Record\">"
+				+ "<MagicCode desc=\"Magic\" type=\"string\" bytes=\"2\"/><Value desc=\"Value\" type=\"uint\" bytes=\"2\"/></Record></Records></ric></REDAttachments>");
+			XmlNode Records = Decode(Write("records.ric", 0xFF, 0xFF, 0, 7, 0x4F, 0x4B, 0, 9)).Data.SelectSingleNode("ric/Records");
+			Assert.Equal("OK", Records.ChildNodes[1]["MagicCode"].InnerText);
+			Assert.Equal("9", Records.ChildNodes[1]["Value"].InnerText);
+		}
+		finally
+		{
+			File.Delete(Template);
+			File.Move(Template + ".away", Template);
+		}
 	}
 
 	[Fact]
@@ -129,6 +154,14 @@ public class AttachmentDataTests
 		XmlNode Data = Decode(Write("blank.ric", Blank), Write("notes.txt", Encoding.ASCII.GetBytes("Door: open\n"))).Data;
 		Assert.Equal("ric txt", Names(Data));
 		Assert.Equal("MagicCode Active Offset Count", Names(Data["ric"]));
+
+		// Two files with one extension each fill their own section, in the order given.
+		Data = Decode(Write("first.ric", Join(Head(0), new byte[] { 2, 0x0C, 0, 5, 0xD4, 1, 0 })), Write("second.ric", Join(Head(0), new byte[] { 1, 0x0E, 0, 9 }))).Data;
+		Assert.Equal("ric ric", Names(Data));
+		Assert.Equal(2, Data.ChildNodes[0]["Entries"].ChildNodes.Count);
+		Assert.Equal("Entry 0", Data.ChildNodes[1]["Entries"].ChildNodes[0].Attributes["desc"].Value);
+		Assert.Equal("0E", Data.ChildNodes[1]["Entries"].ChildNodes[0]["Code"].InnerText);
+		Assert.Equal(1, Data.ChildNodes[1]["Entries"].ChildNodes.Count);
 
 		// A MagicCode that reads all 0xFF marks the record invalid and ends its decoding.
 		Blank[0] = Blank[1] = Blank[2] = Blank[3] = 0xFF;
