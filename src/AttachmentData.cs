@@ -553,7 +553,7 @@ namespace REDDecoderDLL
 		private DateTime ReadDateTime(FileStream InputFile)
 		{
 			byte[] buffer = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
-			int numBytes = InputFile.Read(buffer, 0, 6);
+			InputFile.Read(buffer, 0, 6);
 			int[] bytebuffer = new int[6];
 			for(int i=0;i<6;i++)
 			{
