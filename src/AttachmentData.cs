@@ -20,8 +20,7 @@ namespace REDDecoderDLL
 			// The template path is static, so it is resolved once and shared by every instance.
 			if (XmlTemplateFile==null)
 			{
-				string XmlFileName = "AttachmentConfig.xml";
-				XmlTemplateFile = Path.Combine(Application.StartupPath, XmlFileName);
+				XmlTemplateFile = Path.Combine(Application.StartupPath, "AttachmentConfig.xml");
 			}
 
 			configFile = null;
@@ -456,8 +455,7 @@ namespace REDDecoderDLL
                                 child.InnerText = Convert.ToBoolean(ReadUInt(RicFile, BytesToRead)).ToString();
                                 break;
                             case "uint32":
-								uint tuint = ReadUInt32(RicFile, BytesToRead);
-								child.InnerText = tuint.ToString();
+								child.InnerText = ReadUInt32(RicFile, BytesToRead).ToString();
                                 uint uint32FF = 0;
                                 int iCnC=0;
                                 while (iCnC < BytesToRead)
@@ -469,7 +467,7 @@ namespace REDDecoderDLL
 									child.InnerText="";
 								break;
 							case "hex":
-                                child.InnerText = Convert.ToString((int)ReadUInt(RicFile, BytesToRead), 16).PadLeft(2*BytesToRead, '0').ToUpper();
+                                child.InnerText = Convert.ToString(ReadUInt(RicFile, BytesToRead), 16).PadLeft(2*BytesToRead, '0').ToUpper();
                                 string strFF = "";
                                 int iCnn = 0;
                                 while (iCnn < BytesToRead)
@@ -601,8 +599,7 @@ namespace REDDecoderDLL
 				}
 			}
 
-			DateTime converteddate = new DateTime(bytebuffer[0], bytebuffer[1], bytebuffer[2], bytebuffer[3], bytebuffer[4], bytebuffer[5]);
-			return converteddate;
+			return new DateTime(bytebuffer[0], bytebuffer[1], bytebuffer[2], bytebuffer[3], bytebuffer[4], bytebuffer[5]);
         }
 
         /// <summary>
